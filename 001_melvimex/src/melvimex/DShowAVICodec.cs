@@ -1,0 +1,47 @@
+using Microsoft.VisualC;
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace melvimex
+{
+    public partial class DShowAVICodec : IDisposable
+    {
+        public string name;
+        public DShowAVICodecConfigType configType;
+        public ValueType filterPtr;
+
+        private void FinalizeCodec()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Lets list controls and string formatting show the codec by name. Returns null when name
+        /// is unset.
+        /// </summary>
+        public override string ToString()
+        {
+            return this.name;
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                this.cjv();
+            }
+            else
+            {
+                this.FinalizeCodec();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
