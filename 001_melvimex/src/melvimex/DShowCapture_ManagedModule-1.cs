@@ -31,6 +31,7 @@ namespace melvimex
         private CaptureSourceOnRenderedVideoData renderedVideoHandler;
         private CaptureSourceOnRenderedAudioData renderedAudioHandler;
         private CaptureSourceOnResolutionChanged resolutionChangedHandler;
+        private static SortedList<CaptureDeviceMode, int> modeCodes = CreateModeCodeTable();
 
         /// <summary>
         /// Builds the mode-to-code lookup. Each mode may appear only once, because SortedList.Add
@@ -87,6 +88,36 @@ namespace melvimex
                 {
                     // Exits through syncRoot directly rather than through unLock, with the same
                     // effect: the exit is skipped when syncRoot is null.
+                    object lockObject = capture.syncRoot;
+                    if (lockObject != null)
+                    {
+                        Monitor.Exit(lockObject);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Thread-pool worker queued by TransferDeviceCommand. Under the same lock it puts the
+        /// video device's transport into the code the table maps pendingCommand to.
+        /// </summary>
+        private static unsafe void cht(object state)
+        {
+            DShowCapture capture = state as DShowCapture;
+            if (capture != null)
+            {
+                try
+                {
+                    capture.EnterLock();
+                    cf* native = capture.nativeCapture;
+                    if (native != null)
+                    {
+                        Module1.cfn(native, modeCodes[capture.pendingCommand]);
+                    }
+                    capture.isWorkerQueued = false;
+                }
+                finally
+                {
                     object lockObject = capture.syncRoot;
                     if (lockObject != null)
                     {
