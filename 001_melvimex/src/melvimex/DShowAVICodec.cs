@@ -11,6 +11,18 @@ namespace melvimex
         public DShowAVICodecConfigType configType;
         public ValueType filterPtr;
 
+        /// <summary>
+        /// Releases the native filter that filterPtr holds, if any, and clears it.
+        /// </summary>
+        private unsafe void cjv()
+        {
+            if (this.filterPtr is IntPtr filter && filter != IntPtr.Zero)
+            {
+                Module1.cge(filter.ToPointer());
+            }
+            this.filterPtr = null;
+        }
+
         private void FinalizeCodec()
         {
             this.Dispose(true);

@@ -38,6 +38,7 @@ namespace melvimex
         private int width;
         private int height;
         private string filterInfoText;
+        private ColorFmt mediaFormat;
 
         /// <summary>
         /// Audio output time in nanoseconds: samples out times 1e9 (0x3b9aca00), divided by sample
@@ -89,6 +90,34 @@ namespace melvimex
             this.disableDxva = disable_dxva;
             this.dxvaFailed = false;
             this.isStrictMode = is_strict_mode;
+        }
+
+        /// <summary>
+        /// Releases each native object the player holds, nulls its pointer, and marks the source
+        /// closed and not running.
+        /// </summary>
+        private unsafe void clearInstanceResource()
+        {
+            Module1.cge(this.nativeGrabber);
+            this.nativeGrabber = null;
+            Module1.cge(this.audioRenderer);
+            this.audioRenderer = null;
+            Module1.cge(this.videoRenderer);
+            this.videoRenderer = null;
+            Module1.cge(this.nativeAudioDecoder);
+            this.nativeAudioDecoder = null;
+            Module1.cge(this.nativeVideoDecoder);
+            this.nativeVideoDecoder = null;
+            Module1.cge(this.nativeSplitter);
+            this.nativeSplitter = null;
+            Module1.cge(this.nativeSourceFilter);
+            this.nativeSourceFilter = null;
+            Module1.cge(this.nativeBuilder);
+            this.nativeBuilder = null;
+            Module1.cge(this.nativeGraph);
+            this.nativeGraph = null;
+            this.isSourceOpened = false;
+            this.isRunning = false;
         }
 
         private void ReleaseOnDispose()

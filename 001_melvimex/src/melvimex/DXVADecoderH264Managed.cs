@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace melvimex
 {
@@ -41,6 +42,19 @@ namespace melvimex
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Frees the native decoder and nulls the pointer, so a second call does nothing.
+        /// </summary>
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            kh* decoder = this.nativeDecoder;
+            if (decoder != null)
+            {
+                Module1.cge((void*)decoder);
+                this.nativeDecoder = null;
+            }
         }
 
         public void Dispose()
