@@ -195,6 +195,11 @@ public class CaptureTests : IDisposable
         Assert.Equal(webcam.FillSample(CaptureGraph.SamplesPerRun - 1), texture.Pixels);
         Assert.Equal(CaptureGraph.SamplesPerRun, Count("video"));
         Assert.Equal(CaptureGraph.SamplesPerRun, Count("audio"));
+
+        DynamicTexture planar = new DynamicTexture(camcorder.Width, camcorder.Height, ColorFmt.YV12);
+        capture.SetOutputTexture(planar);
+        Record("DV Camcorder", null);
+        Assert.Equal(camcorder.FillSample(CaptureGraph.SamplesPerRun - 1), planar.Pixels);
     }
 
     [Fact]
