@@ -36,10 +36,10 @@ public class CaptureTests : IDisposable
         camcorder.Transport.Mode = 0;
         CaptureDevices.Installed = new List<CaptureDevice>(installed) { webcam };
         capture = new DShowCapture();
-        capture.OnAnalyzed += (video, audio) => Record("analyzed " + video + " " + audio);
-        capture.OnRenderedVideoData += () => Record("video");
-        capture.OnRenderedAudioData += () => Record("audio");
-        capture.OnResolutionChangedEvt += (w, h) => Record("resized " + w + "x" + h);
+        capture.OnAnalyzed += (video, audio) => Log("analyzed " + video + " " + audio);
+        capture.OnRenderedVideoData += () => Log("video");
+        capture.OnRenderedAudioData += () => Log("audio");
+        capture.OnResolutionChangedEvt += (w, h) => Log("resized " + w + "x" + h);
     }
 
     public void Dispose()
@@ -50,7 +50,7 @@ public class CaptureTests : IDisposable
         File.Delete(path);
     }
 
-    void Record(string what)
+    void Log(string what)
     {
         lock (events)
         {
