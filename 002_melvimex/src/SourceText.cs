@@ -281,7 +281,9 @@ namespace melvimex {
 							lockMember();
 							try {
 								DynamicTexture texture = new DynamicTexture(textProp.width, textProp.height, ColorFmt.ARGB32);
+								mDynamicTexture.Dispose();
 								mDynamicTexture = texture;
+								mVertex.Dispose();
 								mVertex = Drawing.CreateRectVertex(1, mDynamicTexture.Width, texture.Height, true);
 							}
 							finally {
@@ -300,7 +302,9 @@ namespace melvimex {
 							lockMember();
 							try {
 								DynamicTexture texture = new DynamicTexture(surfaceWidth, surfaceHeight, ColorFmt.ARGB32);
+								mDynamicTexture.Dispose();
 								mDynamicTexture = texture;
+								mVertex.Dispose();
 								mVertex = Drawing.CreateRectVertex(1, mDynamicTexture.Width, texture.Height, true);
 							}
 							finally {
@@ -319,7 +323,7 @@ namespace melvimex {
 					try {
 						DynamicTexture texture = mDynamicTexture;
 						if ( texture != null ) {
-							texture.Transfer(buffer, scanline, virtualSurfaceHeight);
+							texture.Transfer(buffer, scanline, texture.Height);
 							mDirty = true;
 						}
 					}
