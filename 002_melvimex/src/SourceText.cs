@@ -140,6 +140,11 @@ namespace melvimex {
 				AsyncResourceCreateInfo info = mAsyncResourceCreateInfo;
 				if ( info != null ) {
 					info.Cancel = true;
+					// A finished success that isResourceReady has not collected is released here.
+					if ( !info.IsProcess && info.Success ) {
+						info.Vertex.Dispose();
+						info.DynamicTexture.Dispose();
+					}
 				}
 			}
 			InstanceResourceState = ResourceState.None;
@@ -318,20 +323,24 @@ namespace melvimex {
 					int bufferSize = mDynamicTexture.Height * scanline;
 					sbyte* buffer = (sbyte*)Module1.gi((uint)bufferSize);
 					IntPtr ptr = new IntPtr(buffer);
-					container.CopyPixels(sourceRect, ptr, bufferSize, scanline);
-					lockMember();
 					try {
-						DynamicTexture texture = mDynamicTexture;
-						if ( texture != null ) {
-							texture.Transfer(buffer, scanline, texture.Height);
-							mDirty = true;
+						container.CopyPixels(sourceRect, ptr, bufferSize, scanline);
+						lockMember();
+						try {
+							DynamicTexture texture = mDynamicTexture;
+							if ( texture != null ) {
+								texture.Transfer(buffer, scanline, texture.Height);
+								mDirty = true;
+							}
+						}
+						finally {
+							unlockMember();
 						}
 					}
 					finally {
-						unlockMember();
-					}
-					if ( buffer != null ) {
-						Module1.gc(buffer);
+						if ( buffer != null ) {
+							Module1.gc(buffer);
+						}
 					}
 				}
 			}
