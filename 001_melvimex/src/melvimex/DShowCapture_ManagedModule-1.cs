@@ -342,7 +342,11 @@ namespace melvimex
                 try
                 {
                     this.EnterLock();
-                    Module1.cfn(this.nativeCapture, this.choosedVideoDevice, (string)null);
+                    cf* native = this.nativeCapture;
+                    if (native != null)
+                    {
+                        Module1.cfn(native, this.choosedVideoDevice, (string)null);
+                    }
                 }
                 finally
                 {
