@@ -165,7 +165,6 @@ namespace melvimex {
 			else {
 				surfaceHeight = textProp.height;
 			}
-			int virtualSurfaceHeight = surfaceHeight;
 			double resolutionWidth = textProp.width;
 			double resolutionHeight = textProp.height;
 			List<FlowDocumentHelper.DrawFormattedTextGeometryInfo> result = mDrawFormattedTextGeometryInfoList;
