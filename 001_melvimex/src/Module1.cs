@@ -14,9 +14,9 @@ internal static unsafe class Module1
     /// <summary>The process-wide DXVA switch.</summary>
     public static bool asf;
     /// <summary>CLSID_VideoInputDeviceCategory.</summary>
-    public static Guid bub = new Guid("860BB310-5D01-11D0-BD3B-00A0C911CE86");
+    public static Guid bub = CaptureDevices.VideoInputDeviceCategory;
     /// <summary>CLSID_AudioInputDeviceCategory.</summary>
-    public static Guid brl = new Guid("33D9A762-90C8-11D0-BD43-00A0C911CE86");
+    public static Guid brl = CaptureDevices.AudioInputDeviceCategory;
 
     public static void* cfo(uint size)
     {
