@@ -65,3 +65,75 @@ internal struct gz
 [NativeCppClass] internal struct ia { }   // audio decoder
 [NativeCppClass] internal struct ib { }   // sample grabber
 [NativeCppClass] internal struct e { }    // loaded module
+
+[Microsoft.VisualC.DebugInfoInPDB, NativeCppClass, Microsoft.VisualC.MiscellaneousBits(0x40)]
+internal struct NativeStreamInfo
+{
+    [SpecialName]
+    public static unsafe void CopyFromStreamInfo(NativeStreamInfo* destination, NativeStreamInfo* source)
+    {
+    }
+}
+
+[Microsoft.VisualC.MiscellaneousBits(0x40), Microsoft.VisualC.DebugInfoInPDB, NativeCppClass]
+internal struct NativeDecoderState
+{
+    [SpecialName]
+    public static unsafe void CopyFromDecoderState(NativeDecoderState* destination, NativeDecoderState* source)
+    {
+    }
+}
+
+[Microsoft.VisualC.DebugInfoInPDB, Microsoft.VisualC.MiscellaneousBits(0x40), NativeCppClass]
+internal struct NativeFrameHeader
+{
+    [SpecialName]
+    public static unsafe void CopyFromFrameHeader(NativeFrameHeader* destination, NativeFrameHeader* source)
+    {
+    }
+}
+
+[Microsoft.VisualC.MiscellaneousBits(0x40), NativeCppClass, Microsoft.VisualC.DebugInfoInPDB]
+internal struct NativeTextureDesc
+{
+    [SpecialName]
+    public static unsafe void CopyFromTextureDesc(NativeTextureDesc* destination, NativeTextureDesc* source)
+    {
+    }
+}
+
+[NativeCppClass, Microsoft.VisualC.MiscellaneousBits(0x40), Microsoft.VisualC.DebugInfoInPDB]
+internal struct NativeSurfaceInfo
+{
+    [SpecialName]
+    public static unsafe void CopyFromSurfaceInfo(NativeSurfaceInfo* destination, NativeSurfaceInfo* source)
+    {
+    }
+}
+
+[Microsoft.VisualC.MiscellaneousBits(0x40), Microsoft.VisualC.DebugInfoInPDB, NativeCppClass]
+internal struct NativeTimingData
+{
+    [SpecialName]
+    public static unsafe void CopyFromTimingData(NativeTimingData* destination, NativeTimingData* source)
+    {
+    }
+}
+
+[Microsoft.VisualC.MiscellaneousBits(0x40), Microsoft.VisualC.DebugInfoInPDB, NativeCppClass]
+internal struct NativeFilterGraph
+{
+    [SpecialName]
+    public static unsafe void CopyFromFilterGraph(NativeFilterGraph* destination, NativeFilterGraph* source)
+    {
+    }
+}
+
+[Microsoft.VisualC.DebugInfoInPDB, NativeCppClass, Microsoft.VisualC.MiscellaneousBits(0x40)]
+internal struct NativeRenderTarget
+{
+    [SpecialName]
+    public static unsafe void CopyFromRenderTarget(NativeRenderTarget* destination, NativeRenderTarget* source)
+    {
+    }
+}
