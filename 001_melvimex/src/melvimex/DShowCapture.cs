@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -301,7 +302,7 @@ namespace melvimex
         /// </summary>
         public unsafe void WriteDeviceToFile(string file_path)
         {
-            Debug.DebugAssert(this.nativeCapture != null);
+            Debug.Assert(this.nativeCapture != null);
             try
             {
                 this.EnterLock();
@@ -336,7 +337,7 @@ namespace melvimex
         /// </summary>
         public unsafe void CancelWriting()
         {
-            Debug.DebugAssert(this.nativeCapture != null);
+            Debug.Assert(this.nativeCapture != null);
             if (this.nativeCapture != null)
             {
                 try
