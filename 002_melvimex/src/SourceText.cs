@@ -31,7 +31,7 @@ namespace melvimex {
 		int mBakedTextDispCount;
 		int mPrevBakedRow;
 		int mBakedRow;
-		bool mPrevIsStaffRollMode;
+		bool mPrevWordContinued;
 		BitmapSource mContainer;
 		double mPrevScrollSpeedOffset;
 		/// <summary>
@@ -229,7 +229,7 @@ namespace melvimex {
 			}
 			// The bake is reused while the visible rect stays inside the baked rect. It is redone
 			// when it leaves the baked rect, when the mode flips, or when the row changes.
-			if ( !( mPrevRenderingRect.Contains(mRenderingRect) ) || wordContinued != mPrevIsStaffRollMode || ( wordContinued && mBakedRow != mPrevBakedRow ) ) {
+			if ( !( mPrevRenderingRect.Contains(mRenderingRect) ) || wordContinued != mPrevWordContinued || ( wordContinued && mBakedRow != mPrevBakedRow ) ) {
 				container = null;
 				mRequestRendering = true;
 				mPrevRenderingRect.X = 0;
@@ -276,7 +276,7 @@ namespace melvimex {
 			}
 			// update texture if required
 			if ( mDynamicTexture != null ) {
-				if ( ( intersectsWithText || mPrevIntersectsWithText ) && ( redraw && mRenderingRect != mPrevTextRect ) || ( wordContinued != mPrevIsStaffRollMode || ( wordContinued && mBakedRow != mPrevBakedRow || container != mContainer || !mDirty ) ) ) {
+				if ( ( intersectsWithText || mPrevIntersectsWithText ) && ( redraw && mRenderingRect != mPrevTextRect ) || ( wordContinued != mPrevWordContinued || ( wordContinued && mBakedRow != mPrevBakedRow || container != mContainer || !mDirty ) ) ) {
 					Int32Rect sourceRect = Int32Rect.Empty;
 					if ( textProp.isStaffRollMode && redraw ) {
 						if ( mDynamicTexture.Width != textProp.width || mDynamicTexture.Height != textProp.height ) {
@@ -351,7 +351,7 @@ namespace melvimex {
 			mPrevIntersectsWithText = intersectsWithText;
 			mBakedTextDispCount = textDispCount;
 			mPrevBakedRow = mBakedRow;
-			mPrevIsStaffRollMode = wordContinued;
+			mPrevWordContinued = wordContinued;
 			// Clearing this lets OnDraw draw again. While it is true, OnDraw skips the frame.
 			mRequestRendering = false;
 			return;
@@ -472,9 +472,9 @@ namespace melvimex {
 					scrollSpeedOffset = 0.0;
 				}
 			}
-			bool rolline = ( mPrevScrollSpeedOffset != scrollSpeedOffset );
+			bool scrolled = ( mPrevScrollSpeedOffset != scrollSpeedOffset );
 			mPrevScrollSpeedOffset = scrollSpeedOffset;
-			if ( !( redraw || rolline || checkRequestRendering() ) ) {
+			if ( !( redraw || scrolled || checkRequestRendering() ) ) {
 				return false;
 			}
 			return true;
@@ -651,7 +651,7 @@ namespace melvimex {
 			mBakedTextDispCount = int.MinValue;
 			mBakedRow = 0;
 			mPrevBakedRow = int.MinValue;
-			mPrevIsStaffRollMode = false;
+			mPrevWordContinued = false;
 			mContainer = null;
 			// Strict mode runs without a worker, and onPreDraw draws synchronously instead.
 			if ( !( schd.isStrictMode ) ) {

@@ -14,7 +14,7 @@ namespace melvimex
         /// <summary>
         /// Releases the native filter that filterPtr holds, if any, and clears it.
         /// </summary>
-        private unsafe void cjv()
+        private unsafe void ReleaseFilter()
         {
             if (this.filterPtr is IntPtr filter && filter != IntPtr.Zero)
             {
@@ -42,7 +42,7 @@ namespace melvimex
         {
             if (disposing)
             {
-                this.cjv();
+                this.ReleaseFilter();
             }
             else
             {

@@ -102,7 +102,7 @@ namespace melvimex
         /// Thread-pool worker queued by TransferDeviceCommand. Under the same lock it puts the
         /// video device's transport into the code the table maps pendingCommand to.
         /// </summary>
-        private static unsafe void cht(object state)
+        private static unsafe void TransferCommandWorker(object state)
         {
             DShowCapture capture = state as DShowCapture;
             if (capture != null)
@@ -275,7 +275,7 @@ namespace melvimex
         {
             if (!this.isWorkerQueued)
             {
-                WaitCallback callBack = new WaitCallback(DShowCapture.cht);
+                WaitCallback callBack = new WaitCallback(DShowCapture.TransferCommandWorker);
                 this.isWorkerQueued = true;
                 this.pendingCommand = cmd;
                 ThreadPool.QueueUserWorkItem(callBack, this);
@@ -383,14 +383,14 @@ namespace melvimex
         }
 
         [SpecialName]
-        protected void raise_OnAnalyzed([MarshalAs(UnmanagedType.U1)] bool value0, [MarshalAs(UnmanagedType.U1)] bool value1)
+        protected void raise_OnAnalyzed([MarshalAs(UnmanagedType.U1)] bool isVideo, [MarshalAs(UnmanagedType.U1)] bool isAudio)
         {
             // Copied to a local so that a concurrent remove between the null check and the call
             // cannot leave a null delegate to invoke.
             CaptureSourceOnAnalyzed handler = this.analyzedHandler;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(isVideo, isAudio);
             }
         }
 
@@ -537,12 +537,12 @@ namespace melvimex
         }
 
         [SpecialName]
-        protected void raise_OnResolutionChangedEvt(int value0, int value1)
+        protected void raise_OnResolutionChangedEvt(int width, int height)
         {
             CaptureSourceOnResolutionChanged handler = this.resolutionChangedHandler;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(width, height);
             }
         }
 
