@@ -187,7 +187,7 @@ namespace melvimex
             {
                 if (!constructed)
                 {
-                    Module1.cge((void*)memory);
+                    Module1.cge(memory);
                 }
             }
             this.nativeCapture = native;
@@ -247,8 +247,7 @@ namespace melvimex
         public bool HasInterfaceToDevices()
         {
             // True when at least one video device was listed at construction.
-            bool flag = this.videoDeviceNames.Count > 0;
-            return flag;
+            return this.videoDeviceNames.Count > 0;
         }
 
         public SortedList<string, string> ConnectedVideoDevicesNameList
@@ -288,10 +287,8 @@ namespace melvimex
             cf* native = this.nativeCapture;
             if (native != null)
             {
-                // Reads an int at byte offset 0x34 of the native object; any nonzero value counts
-                // as having a controller.
-                bool flag = *(int*)((byte*)native + 0x34) != 0;
-                return flag;
+                // Any nonzero value counts as having a controller.
+                return native->hasTransport != 0;
             }
             return false;
         }
@@ -346,7 +343,7 @@ namespace melvimex
                     cf* native = this.nativeCapture;
                     if (native != null)
                     {
-                        Module1.cfn(native, this.choosedVideoDevice, (string)null);
+                        Module1.cfn(native, this.choosedVideoDevice, null);
                     }
                 }
                 finally
@@ -372,13 +369,11 @@ namespace melvimex
             add
             {
                 this.analyzedHandler = (CaptureSourceOnAnalyzed) Delegate.Combine(this.analyzedHandler, value);
-                return;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 this.analyzedHandler = (CaptureSourceOnAnalyzed) Delegate.Remove(this.analyzedHandler, value);
-                return;
             }
         }
 
@@ -424,8 +419,7 @@ namespace melvimex
             cf* native = this.nativeCapture;
             if (native != null)
             {
-                cf* local1 = native;
-                return Module1.cfp(local1);
+                return Module1.cfp(native);
             }
             return null;
         }
@@ -439,8 +433,7 @@ namespace melvimex
             cf* native = this.nativeCapture;
             if (native != null)
             {
-                cf* local1 = native;
-                yv = Module1.cfn(local1);
+                yv = Module1.cfn(native);
             }
             return yv;
         }
@@ -456,13 +449,11 @@ namespace melvimex
             add
             {
                 this.renderedVideoHandler = (CaptureSourceOnRenderedVideoData) Delegate.Combine(this.renderedVideoHandler, value);
-                return;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 this.renderedVideoHandler = (CaptureSourceOnRenderedVideoData) Delegate.Remove(this.renderedVideoHandler, value);
-                return;
             }
         }
 
@@ -491,13 +482,11 @@ namespace melvimex
             add
             {
                 this.renderedAudioHandler = (CaptureSourceOnRenderedAudioData) Delegate.Combine(this.renderedAudioHandler, value);
-                return;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 this.renderedAudioHandler = (CaptureSourceOnRenderedAudioData) Delegate.Remove(this.renderedAudioHandler, value);
-                return;
             }
         }
 
@@ -526,13 +515,11 @@ namespace melvimex
             add
             {
                 this.resolutionChangedHandler = (CaptureSourceOnResolutionChanged) Delegate.Combine(this.resolutionChangedHandler, value);
-                return;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 this.resolutionChangedHandler = (CaptureSourceOnResolutionChanged) Delegate.Remove(this.resolutionChangedHandler, value);
-                return;
             }
         }
 

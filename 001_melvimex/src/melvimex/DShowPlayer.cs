@@ -49,19 +49,17 @@ namespace melvimex
         {
             get
             {
-                gz* renderer;
-                gz* local2 = this.audioRenderer;
-                int num = 0;
-                int num2 = 0;
-                if (local2 != null)
+                gz* renderer = this.audioRenderer;
+                int samplesPerSec = 0;
+                int numChannels = 0;
+                if (renderer != null)
                 {
-                    renderer = local2;
                     // These are the same offsets getAudioFormat reads as sample rate and channel
                     // count.
-                    num = *(int*)((byte*)renderer + 0x149);
-                    num2 = *(ushort*)((byte*)renderer + 0x147);
+                    samplesPerSec = *(int*)((byte*)renderer + 0x149);
+                    numChannels = *(ushort*)((byte*)renderer + 0x147);
                 }
-                return (((this.audioSamplesOut * 0x3b9aca00L) / ((long) (num * num2))) + this.audioTimeOffset);
+                return (((this.audioSamplesOut * 0x3b9aca00L) / (samplesPerSec * numChannels)) + this.audioTimeOffset);
             }
         }
 
@@ -71,17 +69,15 @@ namespace melvimex
         /// </summary>
         private unsafe long GetAudioOutTimeAfter(int sampleCount)
         {
-            gz* renderer;
-            gz* local3 = this.audioRenderer;
-            int num = 0;
-            int num2 = 0;
-            if (local3 != null)
+            gz* renderer = this.audioRenderer;
+            int samplesPerSec = 0;
+            int numChannels = 0;
+            if (renderer != null)
             {
-                renderer = local3;
-                num = *(int*)((byte*)renderer + 0x149);
-                num2 = *(ushort*)((byte*)renderer + 0x147);
+                samplesPerSec = *(int*)((byte*)renderer + 0x149);
+                numChannels = *(ushort*)((byte*)renderer + 0x147);
             }
-            return (this.lastAudioOutTime + ((((long) sampleCount) * 0x3b9aca00L) / ((long) (num * num2))));
+            return (this.lastAudioOutTime + ((sampleCount * 0x3b9aca00L) / (samplesPerSec * numChannels)));
         }
 
         public DShowPlayer([MarshalAs(UnmanagedType.U1)] bool is_strict_mode, [MarshalAs(UnmanagedType.U1)] bool disable_dxva, DXVAScheduleHelper dxva_schedule)
@@ -147,16 +143,15 @@ namespace melvimex
             hg* renderer = this.videoRenderer;
             if (renderer != null)
             {
-                hg* local2 = renderer;
                 if (tex_set != null)
                 {
-                    *(sbyte*)((byte*)local2 + 0x1f0) = 1;
+                    *(sbyte*)((byte*)renderer + 0x1f0) = 1;
                 }
                 else
                 {
-                    *(sbyte*)((byte*)local2 + 0x1f0) = 0;
+                    *(sbyte*)((byte*)renderer + 0x1f0) = 0;
                 }
-                IntPtr ptr = new IntPtr(*(int*)((byte*)local2 + 0x1fc));
+                IntPtr ptr = new IntPtr(*(int*)((byte*)renderer + 0x1fc));
                 GCHandle handle = (GCHandle) ptr;
                 handle.Target = tex_set;
             }
@@ -167,16 +162,15 @@ namespace melvimex
             hg* renderer = this.videoRenderer;
             if (renderer != null)
             {
-                hg* local2 = renderer;
                 if (tex_set != null)
                 {
-                    *(sbyte*)((byte*)local2 + 0x1f0) = 1;
+                    *(sbyte*)((byte*)renderer + 0x1f0) = 1;
                 }
                 else
                 {
-                    *(sbyte*)((byte*)local2 + 0x1f0) = 0;
+                    *(sbyte*)((byte*)renderer + 0x1f0) = 0;
                 }
-                IntPtr ptr = new IntPtr(*(int*)((byte*)local2 + 0x1f8));
+                IntPtr ptr = new IntPtr(*(int*)((byte*)renderer + 0x1f8));
                 GCHandle handle = (GCHandle) ptr;
                 handle.Target = tex_set;
             }
@@ -187,16 +181,15 @@ namespace melvimex
             hg* renderer = this.videoRenderer;
             if (renderer != null)
             {
-                hg* local2 = renderer;
                 if (texture != null)
                 {
-                    *(sbyte*)((byte*)local2 + 0x1f0) = 1;
+                    *(sbyte*)((byte*)renderer + 0x1f0) = 1;
                 }
                 else
                 {
-                    *(sbyte*)((byte*)local2 + 0x1f0) = 0;
+                    *(sbyte*)((byte*)renderer + 0x1f0) = 0;
                 }
-                IntPtr ptr = new IntPtr(*(int*)((byte*)local2 + 0x1f4));
+                IntPtr ptr = new IntPtr(*(int*)((byte*)renderer + 0x1f4));
                 GCHandle handle = (GCHandle) ptr;
                 handle.Target = texture;
             }
@@ -278,15 +271,13 @@ namespace melvimex
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool hasVideo()
         {
-            bool flag = this.videoRenderer != null;
-            return flag;
+            return this.videoRenderer != null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool hasAudio()
         {
-            bool flag = this.audioRenderer != null;
-            return flag;
+            return this.audioRenderer != null;
         }
 
         /// <summary>
@@ -298,9 +289,8 @@ namespace melvimex
             gz* renderer = this.audioRenderer;
             if (renderer != null)
             {
-                gz* local2 = renderer;
-                *samples_per_sec = *(int*)((byte*)local2 + 0x149);
-                *num_channels = *(ushort*)((byte*)local2 + 0x147);
+                *samples_per_sec = *(int*)((byte*)renderer + 0x149);
+                *num_channels = *(ushort*)((byte*)renderer + 0x147);
             }
         }
 
@@ -373,7 +363,7 @@ internal class NativeCacheEntry : IDisposable
         {
             if (!constructed)
             {
-                Module1.cge((void*)memory);
+                Module1.cge(memory);
             }
         }
         this.nativeBuffer = buffer;
@@ -388,9 +378,8 @@ internal class NativeCacheEntry : IDisposable
         NativeFrameBuffer* buffer = this.nativeBuffer;
         if (buffer != null)
         {
-            NativeFrameBuffer* local = buffer;
-            Module1.cok(local);
-            Module1.cge((void*)local);
+            Module1.cok(buffer);
+            Module1.cge(buffer);
             this.nativeBuffer = null;
         }
     }
@@ -405,9 +394,8 @@ internal class NativeCacheEntry : IDisposable
             NativeFrameBuffer* buffer = this.nativeBuffer;
             if (buffer != null)
             {
-                NativeFrameBuffer* local = buffer;
-                Module1.cok(local);
-                Module1.cge((void*)local);
+                Module1.cok(buffer);
+                Module1.cge(buffer);
                 this.nativeBuffer = null;
             }
         }
@@ -439,22 +427,17 @@ internal class NativeEntryCache
         try
         {
             Monitor.Enter(entries);
-            using (List<NativeCacheEntry>.Enumerator enumerator = entries.GetEnumerator())
+            foreach (NativeCacheEntry current in entries)
             {
-                while (enumerator.MoveNext())
+                if (Module1.cfn(current.nativeBuffer, path))
                 {
-                    NativeCacheEntry current = enumerator.Current;
-                    if (Module1.cfn(current.nativeBuffer, path))
-                    {
-                        // Returning from inside the try still runs the finally block, which
-                        // releases the lock.
-                        return current.nativeHandle;
-                    }
+                    // Returning from inside the try still runs the finally block, which
+                    // releases the lock.
+                    return current.nativeHandle;
                 }
-                e* created = Module1.cfh(path);
-                entries.Add(new NativeCacheEntry(path, created));
-                handle = created;
             }
+            handle = Module1.cfh(path);
+            entries.Add(new NativeCacheEntry(path, handle));
         }
         finally
         {

@@ -32,7 +32,7 @@ namespace melvimex
             {
                 if (!constructed)
                 {
-                    Module1.cge((void*)memory);
+                    Module1.cge(memory);
                 }
             }
             this.nativeDecoder = decoder;
@@ -52,7 +52,7 @@ namespace melvimex
             kh* decoder = this.nativeDecoder;
             if (decoder != null)
             {
-                Module1.cge((void*)decoder);
+                Module1.cge(decoder);
                 this.nativeDecoder = null;
             }
         }

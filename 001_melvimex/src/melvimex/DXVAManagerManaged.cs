@@ -32,23 +32,23 @@ namespace melvimex
             DrawingGPUInfo info = DrawingCaps.getGPUInfo();
             if (info.vendorId == 0x1002L)
             {
-                str = "" + "AMD" + "\n";
+                str = "AMD\n";
             }
             else if (info.vendorId == 0x10de)
             {
-                str = "" + "NVIDIA" + "\n";
+                str = "NVIDIA\n";
             }
             else if (info.vendorId == 0x8086)
             {
-                str = "" + "Intel" + "\n";
+                str = "Intel\n";
             }
             else if (info.vendorId == 0x1039L)
             {
-                str = "" + "SiS" + "\n";
+                str = "SiS\n";
             }
             else
             {
-                str = "" + "unknown GPU vendor" + "\n";
+                str = "unknown GPU vendor\n";
             }
             return (str + info.description + "\n");
         }
