@@ -159,8 +159,7 @@ namespace melvimex {
 			int surfaceWidth = textProp.width;
 			int surfaceHeight;
 			if ( textProp.isStaffRollMode ) {
-				double textSurfaceHeightF = textProp.height;
-				surfaceHeight = (int)( myStaffRollBakeFactor * textSurfaceHeightF );
+				surfaceHeight = (int)( myStaffRollBakeFactor * textProp.height );
 			}
 			else {
 				surfaceHeight = textProp.height;
@@ -354,7 +353,6 @@ namespace melvimex {
 			mPrevWordContinued = wordContinued;
 			// Clearing this lets OnDraw draw again. While it is true, OnDraw skips the frame.
 			mRequestRendering = false;
-			return;
 		}
 
 		void startAsyncWork() {
@@ -363,12 +361,10 @@ namespace melvimex {
 			Debug.Assert(mAsyncWorkThread == null);
 			mAsyncThreadKeepAlive = true;
 			mAsyncThreadException = null;
-			Thread parserMaster = new Thread(threadBackgroundTextParse);
-			mAsyncWorkThread = parserMaster;
-			parserMaster.IsBackground = true;
+			mAsyncWorkThread = new Thread(threadBackgroundTextParse);
+			mAsyncWorkThread.IsBackground = true;
 			mAsyncWorkThread.Priority = ThreadPriority.BelowNormal;
 			mAsyncWorkThread.Start(this);
-			return;
 		}
 
 		void stopAsyncWork() {
@@ -383,7 +379,6 @@ namespace melvimex {
 				mAsyncSchd = null;
 				mAsyncThreadException = null;
 			}
-			return;
 		}
 
 		static void threadBackgroundTextParse(Object state) {
@@ -439,7 +434,6 @@ namespace melvimex {
 					System.Windows.Threading.Dispatcher.Run();
 				}
 			}
-			return;
 		}
 
 		/// <summary>
@@ -529,16 +523,13 @@ namespace melvimex {
 					base.Dispose(true);
 				}
 			}
-			return;
 		}
 
 		void finalRelease() {
 			OnClearInstanceResource();
-			return;
 		}
 
 		void cleanupResource() {
-			return;
 		}
 
 		/// <summary>
@@ -586,7 +577,6 @@ namespace melvimex {
 				setInPoint(0);
 				setOutPoint(Duration);
 			}
-			return;
 		}
 
 		public sealed override PluginResource CreatePluginResource() {
@@ -594,7 +584,6 @@ namespace melvimex {
 		}
 
 		public sealed override void SetPluginResource(PluginResource res) {
-			return;
 		}
 
 		public sealed override void OnDraw(TargetTexture output, DrawSchedule info) {
@@ -618,7 +607,6 @@ namespace melvimex {
 					unlockMember();
 				}
 			}
-			return;
 		}
 
 		public sealed override void OnCreateInstanceResource(DrawSchedule schd, AudioSetting setting) {
@@ -630,8 +618,7 @@ namespace melvimex {
 			info.Height = mBaseTextProperty.height;
 			BaseTextProperty props = mBaseTextProperty;
 			if ( props.isStaffRollMode ) {
-				double textSurfaceHeightF = props.height;
-				info.Height = (int)( myStaffRollBakeFactor * textSurfaceHeightF );
+				info.Height = (int)( myStaffRollBakeFactor * props.height );
 			}
 			info.RaiseException = null;
 			info.Success = false;
@@ -656,9 +643,7 @@ namespace melvimex {
 			// Strict mode runs without a worker, and onPreDraw draws synchronously instead.
 			if ( !( schd.isStrictMode ) ) {
 				startAsyncWork();
-				return;
 			}
-			return;
 		}
 
 		public sealed override void OnClearInstanceResource() {
@@ -671,7 +656,6 @@ namespace melvimex {
 			mDrawFormattedTextGeometryInfoList = null;
 			mContainer = null;
 			mLock = null;
-			return;
 		}
 
 		public sealed override bool isReadyToDraw(DrawSchedule schd) {
@@ -734,7 +718,6 @@ namespace melvimex {
 					unlockMember();
 				}
 			}
-			return;
 		}
 
 		public sealed override void saveOptionalData(Dictionary<string, string> table) {
@@ -761,7 +744,6 @@ namespace melvimex {
 					base.Dispose(false);
 				}
 			}
-			return;
 		}
 	}
 }
